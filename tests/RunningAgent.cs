@@ -11,7 +11,8 @@ namespace TalsaNia.Tests;
 
 /// <summary>
 /// Runs the built Agent.exe under Mono as Program starts it, with its own temporary home (so
-/// config.txt lies under it) and stubs/ first on PATH; "~" in the config lines stands for that home.
+/// config.txt and the agent's temporary files lie under it) and stubs/ first on PATH; "~" in the
+/// config lines stands for that home.
 /// </summary>
 sealed class RunningAgent : IDisposable {
   const string Allowed = "http://localhost:3000";
@@ -35,18 +36,23 @@ sealed class RunningAgent : IDisposable {
   public string InHome(params string[] parts) => Path.Combine(Home, Path.Combine(parts));
 
   void Start() {
-    var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Agent.exe") + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+    var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Agent.exe") + "\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
     start.EnvironmentVariables["HOME"] = Home;
     start.EnvironmentVariables["XDG_DATA_HOME"] = Home;
     start.EnvironmentVariables["TMPDIR"] = Home;
     start.EnvironmentVariables["PATH"] = Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
     process = Process.Start(start)!;
-    process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+    DataReceivedEventHandler print = (_, e) => { lock (output) output.AppendLine(e.Data); };
+    process.OutputDataReceived += print;
+    process.ErrorDataReceived += print;
     process.BeginOutputReadLine();
-    for (var tries = 0; ; tries++) {
-      try { if (Send("GET", "/health").Status == 200) return; } catch (HttpRequestException) when (tries < 150 && !process.HasExited) { }
+    process.BeginErrorReadLine();
+    for (var tries = 0; tries < 150 && !process.HasExited; tries++) {
+      try { if (Send("GET", "/health").Status == 200) return; } catch (HttpRequestException) { }
       Thread.Sleep(200);
     }
+    Stop();
+    throw new InvalidOperationException("The agent did not answer on 127.0.0.1:17877:\n" + Output);
   }
 
   void Stop() {
