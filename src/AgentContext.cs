@@ -393,6 +393,8 @@ sealed class AgentContext : ApplicationContext {
       if (process.ExitCode != 0) throw new InvalidOperationException("FFmpeg 抽帧失败：" + error);
     }
     var frames = Directory.GetFiles(temp, "*.jpg");
+    // Not every file system lists files by name; frame-%03d names sort in time order.
+    Array.Sort(frames, StringComparer.Ordinal);
     var json = new StringBuilder("{\"frames\":[");
     for (var index = 0; index < frames.Length; index++) {
       if (index > 0) json.Append(',');

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -65,17 +66,22 @@ public class AgentTests {
   }
 
   [Fact]
-  public void FramesAreOneJpegEveryFourSecondsAtMostTen() {
+  public void FramesAreOneJpegEveryFourSecondsInOrderAtMostTen() {
     using var agent = new RunningAgent("warehouseReturnFolder=~/return");
     RunningAgent.MakeVideo(agent.InHome("return", "short.mp4"), 12);
     RunningAgent.MakeVideo(agent.InHome("return", "long.mkv"), 48);
-    int Frames(string fileName) {
+    int[] Brightness(string fileName) {
       var (status, body, _) = agent.Send("POST", "/warehouse/frames?kind=return&fileName=" + fileName);
       Assert.Equal(200, status);
-      return Regex.Matches(body, "\"data:image/jpeg;base64,/9j/").Count;
+      return Regex.Matches(body, "\"data:image/jpeg;base64,([^\"]+)\"").Cast<Match>().Select(frame => {
+        using var image = new Bitmap(new MemoryStream(Convert.FromBase64String(frame.Groups[1].Value)));
+        return (int)image.GetPixel(0, 0).R;
+      }).ToArray();
     }
-    Assert.Equal(3, Frames("short.mp4"));
-    Assert.Equal(10, Frames("long.mkv"));
+    Assert.Equal(3, Brightness("short.mp4").Length);
+    var frames = Brightness("long.mkv");
+    Assert.Equal(10, frames.Length);
+    Assert.Equal(frames.OrderBy(level => level), frames);
     Assert.Empty(Directory.GetFileSystemEntries(agent.InHome("EVVALOR", "warehouse-frames")));
     Assert.Equal(404, agent.Send("POST", "/warehouse/frames?kind=return&fileName=missing.mp4").Status);
   }

@@ -75,10 +75,13 @@ sealed class RunningAgent : IDisposable {
     return ((int)response.StatusCode, response.Content.ReadAsStringAsync().GetAwaiter().GetResult(), response.Headers);
   }
 
-  /// <summary>Makes a test video with Debian's ffmpeg; the extension picks the format.</summary>
+  /// <summary>
+  /// Makes a grey test video with Debian's ffmpeg that grows 5 levels brighter each second; the
+  /// extension picks the format.
+  /// </summary>
   public static void MakeVideo(string path, int seconds) {
     Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-    using var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -y -f lavfi -i testsrc=duration={seconds}:size=160x120:rate=24 \"{path}\"") { UseShellExecute = false })!;
+    using var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -y -f lavfi -i color=black:size=160x120:rate=8:duration={seconds} -vf geq=lum=T*5:cb=128:cr=128 \"{path}\"") { UseShellExecute = false })!;
     ffmpeg.WaitForExit();
     Assert.Equal(0, ffmpeg.ExitCode);
   }
