@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Diagnostics;
@@ -23,6 +24,9 @@ sealed class AgentContext : ApplicationContext {
   readonly HttpListener listener;
   AgentConfig config;
   readonly CancellationTokenSource stopping = new();
+  // Upload targets still being transcoded; UniquePath skips them so concurrent uploads of one name
+  // get different files.
+  readonly HashSet<string> savingTargets = new(StringComparer.OrdinalIgnoreCase);
 
   public AgentContext() {
     var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EVVALOR");
@@ -130,7 +134,7 @@ sealed class AgentContext : ApplicationContext {
     config.VideoFolder = dialog.SelectedPath;
     Directory.CreateDirectory(config.VideoFolder);
     SaveConfig(config);
-    tray.ContextMenuStrip = BuildMenu();
+    using (tray.ContextMenuStrip) tray.ContextMenuStrip = BuildMenu();
     tray.ShowBalloonTip(2500, AppName, "视频文件夹已设置。", ToolTipIcon.Info);
     return true;
   }
@@ -251,7 +255,7 @@ sealed class AgentContext : ApplicationContext {
     if (kind == "appeal") config.WarehouseAppealFolder = dialog.SelectedPath;
     Directory.CreateDirectory(dialog.SelectedPath);
     SaveConfig(config);
-    tray.ContextMenuStrip = BuildMenu();
+    using (tray.ContextMenuStrip) tray.ContextMenuStrip = BuildMenu();
     tray.ShowBalloonTip(2000, AppName, "文件夹已设置。", ToolTipIcon.Info);
     return true;
   }
@@ -446,7 +450,11 @@ sealed class AgentContext : ApplicationContext {
       safeBase = Regex.Replace(safeBase, @"_packing_", "+打包视频+", RegexOptions.IgnoreCase);
       if (string.IsNullOrWhiteSpace(safeBase)) safeBase = "packing-" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
       var safe = safeBase + ".mp4";
-      var target = UniquePath(Path.Combine(config.VideoFolder, safe));
+      string target;
+      lock (savingTargets) {
+        target = UniquePath(Path.Combine(config.VideoFolder, safe), savingTargets);
+        savingTargets.Add(target);
+      }
       var capture = Path.Combine(Path.GetTempPath(), "EVVALOR", "capture-upload");
       Directory.CreateDirectory(capture);
       var captureFile = Path.Combine(capture, Guid.NewGuid().ToString("N") + ".webm");
@@ -464,21 +472,23 @@ sealed class AgentContext : ApplicationContext {
         throw;
       } finally {
         if (File.Exists(captureFile)) File.Delete(captureFile);
+        lock (savingTargets) savingTargets.Remove(target);
       }
     }
   }
 
   /// <summary>
   /// Returns the path unchanged if free, otherwise appends -2, -3, … before the extension until an
-  /// unused name is found. The check and the later write are separate steps.
+  /// unused name is found. A name in claimed counts as used, as it is already being written.
   /// </summary>
-  static string UniquePath(string target) {
-    if (!File.Exists(target)) return target;
+  static string UniquePath(string target, ICollection<string>? claimed = null) {
+    bool Used(string path) => File.Exists(path) || claimed?.Contains(path) == true;
+    if (!Used(target)) return target;
     var folder = Path.GetDirectoryName(target)!;
     var name = Path.GetFileNameWithoutExtension(target);
     var ext = Path.GetExtension(target);
     var index = 2;
-    while (File.Exists(Path.Combine(folder, name + "-" + index + ext))) index++;
+    while (Used(Path.Combine(folder, name + "-" + index + ext))) index++;
     return Path.Combine(folder, name + "-" + index + ext);
   }
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace TalsaNia.Tests;
@@ -117,6 +118,9 @@ public class AgentTests {
     Assert.Equal("ftyp", Encoding.ASCII.GetString(File.ReadAllBytes(saved.FullName), 4, 4));
     Assert.Single(Directory.GetFiles(agent.InHome("videos")));
     Assert.Empty(Directory.GetFiles(agent.InHome("EVVALOR", "capture-upload")));
+    var sameName = Enumerable.Range(0, 2).Select(_ => Task.Run(() => agent.Send("POST", "/videos?fileName=same.webm", File.ReadAllBytes(agent.InHome("in.webm"))))).ToArray();
+    Assert.All(sameName, upload => Assert.Equal(201, upload.Result.Status));
+    Assert.True(File.Exists(agent.InHome("videos", "same.mp4")) && File.Exists(agent.InHome("videos", "same-2.mp4")));
   }
 
   [Fact]
