@@ -110,7 +110,8 @@ public class AgentTests {
     using (var unset = new RunningAgent()) Assert.Equal(409, unset.Send("POST", "/videos", new byte[] { 1 }).Status);
     using var agent = new RunningAgent("videoFolder=~/videos");
     RunningAgent.MakeVideo(agent.InHome("in.webm"), 5);
-    var (status, body, _) = agent.Send("POST", "/videos?fileName=" + Uri.EscapeDataString("A1 order_packing_#2.webm"), File.ReadAllBytes(agent.InHome("in.webm")));
+    var video = File.ReadAllBytes(agent.InHome("in.webm"));
+    var (status, body, _) = agent.Send("POST", "/videos?fileName=" + Uri.EscapeDataString("A1 order_packing_#2.webm"), video);
     var saved = new FileInfo(agent.InHome("videos", "A1_order+打包视频+_2.mp4"));
     Assert.Equal(201, status);
     Assert.EndsWith("\"fileName\":\"" + saved.Name + "\",\"bytes\":" + saved.Length + ",\"format\":\"mp4\"}", body);
@@ -118,7 +119,7 @@ public class AgentTests {
     Assert.Equal("ftyp", Encoding.ASCII.GetString(File.ReadAllBytes(saved.FullName), 4, 4));
     Assert.Single(Directory.GetFiles(agent.InHome("videos")));
     Assert.Empty(Directory.GetFiles(agent.InHome("EVVALOR", "capture-upload")));
-    var sameName = Enumerable.Range(0, 2).Select(_ => Task.Run(() => agent.Send("POST", "/videos?fileName=same.webm", File.ReadAllBytes(agent.InHome("in.webm"))))).ToArray();
+    var sameName = Enumerable.Range(0, 2).Select(_ => Task.Run(() => agent.Send("POST", "/videos?fileName=same.webm", video))).ToArray();
     Assert.All(sameName, upload => Assert.Equal(201, upload.Result.Status));
     Assert.True(File.Exists(agent.InHome("videos", "same.mp4")) && File.Exists(agent.InHome("videos", "same-2.mp4")));
   }
