@@ -87,7 +87,7 @@ sealed class AgentContext : ApplicationContext {
   }
 
   AgentConfig LoadConfig() {
-    var value = new AgentConfig();
+    var settings = new AgentConfig();
     if (File.Exists(configPath)) {
       foreach (var line in File.ReadAllLines(configPath, Encoding.UTF8)) {
         var index = line.IndexOf('=');
@@ -95,28 +95,28 @@ sealed class AgentContext : ApplicationContext {
         // and the value keeps everything after the first '='.
         if (index < 1) continue;
         var key = line.Substring(0, index);
-        var current = line.Substring(index + 1);
-        if (key == "deviceId") value.DeviceId = current;
-        if (key == "videoFolder") value.VideoFolder = current;
-        if (key == "warehouseReturnFolder") value.WarehouseReturnFolder = current;
-        if (key == "warehousePackingFolder") value.WarehousePackingFolder = current;
-        if (key == "warehouseAppealFolder") value.WarehouseAppealFolder = current;
+        var value = line.Substring(index + 1);
+        if (key == "deviceId") settings.DeviceId = value;
+        if (key == "videoFolder") settings.VideoFolder = value;
+        if (key == "warehouseReturnFolder") settings.WarehouseReturnFolder = value;
+        if (key == "warehousePackingFolder") settings.WarehousePackingFolder = value;
+        if (key == "warehouseAppealFolder") settings.WarehouseAppealFolder = value;
       }
     }
     // A device id is generated once and persisted immediately by SaveConfig, so it stays stable
     // across restarts.
-    if (string.IsNullOrWhiteSpace(value.DeviceId)) value.DeviceId = "packing-" + Guid.NewGuid().ToString("N");
-    SaveConfig(value);
-    return value;
+    if (string.IsNullOrWhiteSpace(settings.DeviceId)) settings.DeviceId = "packing-" + Guid.NewGuid().ToString("N");
+    SaveConfig(settings);
+    return settings;
   }
 
-  void SaveConfig(AgentConfig value) {
+  void SaveConfig(AgentConfig settings) {
     File.WriteAllLines(configPath, new[] {
-      $"deviceId={value.DeviceId}",
-      $"videoFolder={value.VideoFolder}",
-      $"warehouseReturnFolder={value.WarehouseReturnFolder}",
-      $"warehousePackingFolder={value.WarehousePackingFolder}",
-      $"warehouseAppealFolder={value.WarehouseAppealFolder}"
+      $"deviceId={settings.DeviceId}",
+      $"videoFolder={settings.VideoFolder}",
+      $"warehouseReturnFolder={settings.WarehouseReturnFolder}",
+      $"warehousePackingFolder={settings.WarehousePackingFolder}",
+      $"warehouseAppealFolder={settings.WarehouseAppealFolder}"
     }, Encoding.UTF8);
   }
 
