@@ -197,7 +197,7 @@ sealed class AgentContext : ApplicationContext {
       } else if (context.Request.HttpMethod == "GET" && context.Request.Url!.AbsolutePath == "/health") {
         var deviceName = Environment.MachineName;
         var folderName = Path.GetFileName(config.VideoFolder.TrimEnd(Path.DirectorySeparatorChar));
-        Json(context, 200, "{\"ok\":true,\"agentName\":\"EVVALOR Agent\",\"version\":\"" + Version + "\",\"capabilities\":[\"packing-video\",\"warehouse-video\"],\"deviceId\":\"" + Escape(config.DeviceId) + "\",\"deviceName\":\"" + Escape(deviceName) + "\",\"folderConfigured\":" + (!string.IsNullOrWhiteSpace(config.VideoFolder)).ToString().ToLowerInvariant() + ",\"folderName\":\"" + Escape(folderName) + "\",\"folderPath\":\"" + Escape(config.VideoFolder) + "\",\"warehouseFolders\":{\"return\":\"" + Escape(config.WarehouseReturnFolder) + "\",\"packing\":\"" + Escape(config.WarehousePackingFolder) + "\",\"appeal\":\"" + Escape(config.WarehouseAppealFolder) + "\"}}");
+        Json(context, 200, "{\"ok\":true,\"agentName\":\"" + AppName + "\",\"version\":\"" + Version + "\",\"capabilities\":[\"packing-video\",\"warehouse-video\"],\"deviceId\":\"" + Escape(config.DeviceId) + "\",\"deviceName\":\"" + Escape(deviceName) + "\",\"folderConfigured\":" + (!string.IsNullOrWhiteSpace(config.VideoFolder)).ToString().ToLowerInvariant() + ",\"folderName\":\"" + Escape(folderName) + "\",\"folderPath\":\"" + Escape(config.VideoFolder) + "\",\"warehouseFolders\":{\"return\":\"" + Escape(config.WarehouseReturnFolder) + "\",\"packing\":\"" + Escape(config.WarehousePackingFolder) + "\",\"appeal\":\"" + Escape(config.WarehouseAppealFolder) + "\"}}");
       } else if (context.Request.HttpMethod == "POST" && context.Request.Url!.AbsolutePath == "/settings/select-folder") {
         var selected = false;
         var kind = context.Request.QueryString["kind"] ?? "";
@@ -331,7 +331,7 @@ sealed class AgentContext : ApplicationContext {
     // Bitrate aims the encode at about 4400 KiB over the whole clip: 4400*1024*8 bits / duration /
     // 1000 gives kbps. A 60 s clip gives floor(36044.8/60) = 600 kbps; a 10 s clip would give
     // 3604, clamped to 1800 below.
-    var bitrate = (int)Math.Floor(4400.0 * 1024 * 8 / duration / 1000);
+    var bitrate = (int)Math.Floor(TargetVideoBytes * 8.0 / duration / 1000);
     bitrate = Math.Max(96, Math.Min(1800, bitrate));
     // Encoding goes to a side file and is only moved to finalPath once it fits, so finalPath never
     // holds an oversized or half-written MP4.
