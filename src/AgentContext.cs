@@ -60,7 +60,7 @@ sealed class AgentContext : ApplicationContext {
 
     RegisterStartup();
     listener = new HttpListener();
-    listener.Prefixes.Add($"http://127.0.0.1:17877/");
+    listener.Prefixes.Add("http://127.0.0.1:17877/");
     listener.Start();
     Task.Run(() => ListenLoop());
   }
@@ -380,7 +380,7 @@ sealed class AgentContext : ApplicationContext {
     // Path.GetFileName strips any directory part so the name can only address a file directly
     // inside the configured folder.
     var name = Path.GetFileName(context.Request.QueryString["fileName"] ?? "");
-    var source = Path.Combine(folder ?? "", name);
+    var source = Path.Combine(folder, name);
     if (string.IsNullOrWhiteSpace(folder) || !File.Exists(source) || !IsVideo(source)) { Json(context, 404, "{\"error\":\"视频文件不存在。\"}"); return; }
     var temp = Path.Combine(Path.GetTempPath(), "EVVALOR", "warehouse-frames", Guid.NewGuid().ToString("N"));
     Directory.CreateDirectory(temp);
