@@ -195,9 +195,8 @@ sealed class AgentContext : ApplicationContext {
         context.Response.StatusCode = 204;
         context.Response.Close();
       } else if (context.Request.HttpMethod == "GET" && context.Request.Url!.AbsolutePath == "/health") {
-        var deviceName = Environment.MachineName;
         var folderName = Path.GetFileName(config.VideoFolder.TrimEnd(Path.DirectorySeparatorChar));
-        Json(context, 200, "{\"ok\":true,\"agentName\":\"" + AppName + "\",\"version\":\"" + Version + "\",\"capabilities\":[\"packing-video\",\"warehouse-video\"],\"deviceId\":\"" + Escape(config.DeviceId) + "\",\"deviceName\":\"" + Escape(deviceName) + "\",\"folderConfigured\":" + (!string.IsNullOrWhiteSpace(config.VideoFolder)).ToString().ToLowerInvariant() + ",\"folderName\":\"" + Escape(folderName) + "\",\"folderPath\":\"" + Escape(config.VideoFolder) + "\",\"warehouseFolders\":{\"return\":\"" + Escape(config.WarehouseReturnFolder) + "\",\"packing\":\"" + Escape(config.WarehousePackingFolder) + "\",\"appeal\":\"" + Escape(config.WarehouseAppealFolder) + "\"}}");
+        Json(context, 200, "{\"ok\":true,\"agentName\":\"" + AppName + "\",\"version\":\"" + Version + "\",\"capabilities\":[\"packing-video\",\"warehouse-video\"],\"deviceId\":\"" + Escape(config.DeviceId) + "\",\"deviceName\":\"" + Escape(Environment.MachineName) + "\",\"folderConfigured\":" + (!string.IsNullOrWhiteSpace(config.VideoFolder)).ToString().ToLowerInvariant() + ",\"folderName\":\"" + Escape(folderName) + "\",\"folderPath\":\"" + Escape(config.VideoFolder) + "\",\"warehouseFolders\":{\"return\":\"" + Escape(config.WarehouseReturnFolder) + "\",\"packing\":\"" + Escape(config.WarehousePackingFolder) + "\",\"appeal\":\"" + Escape(config.WarehouseAppealFolder) + "\"}}");
       } else if (context.Request.HttpMethod == "POST" && context.Request.Url!.AbsolutePath == "/settings/select-folder") {
         var selected = false;
         var kind = context.Request.QueryString["kind"] ?? "";
@@ -449,10 +448,9 @@ sealed class AgentContext : ApplicationContext {
       // commits.
       safeBase = Regex.Replace(safeBase, @"_packing_", "+打包视频+", RegexOptions.IgnoreCase);
       if (string.IsNullOrWhiteSpace(safeBase)) safeBase = "packing-" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
-      var safe = safeBase + ".mp4";
       string target;
       lock (savingTargets) {
-        target = UniquePath(Path.Combine(config.VideoFolder, safe), savingTargets);
+        target = UniquePath(Path.Combine(config.VideoFolder, safeBase + ".mp4"), savingTargets);
         savingTargets.Add(target);
       }
       var capture = Path.Combine(Path.GetTempPath(), "EVVALOR", "capture-upload");
