@@ -448,14 +448,14 @@ sealed class AgentContext : ApplicationContext {
       // commits.
       safeBase = Regex.Replace(safeBase, @"_packing_", "+打包视频+", RegexOptions.IgnoreCase);
       if (string.IsNullOrWhiteSpace(safeBase)) safeBase = "packing-" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
+      var capture = Path.Combine(Path.GetTempPath(), "EVVALOR", "capture-upload");
+      Directory.CreateDirectory(capture);
+      var captureFile = Path.Combine(capture, Guid.NewGuid().ToString("N") + ".webm");
       string target;
       lock (savingTargets) {
         target = UniquePath(Path.Combine(config.VideoFolder, safeBase + ".mp4"), savingTargets);
         savingTargets.Add(target);
       }
-      var capture = Path.Combine(Path.GetTempPath(), "EVVALOR", "capture-upload");
-      Directory.CreateDirectory(capture);
-      var captureFile = Path.Combine(capture, Guid.NewGuid().ToString("N") + ".webm");
       try {
         using (var file = new FileStream(captureFile, FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
           var buffer = new byte[1024 * 1024];
